@@ -10,6 +10,8 @@ using System.ComponentModel;
 using System.Security.Permissions;
 using System.Configuration;
 
+[assembly: WebResource("ControlLoading.IncrementalLoader.js", "text/javascript")]
+
 namespace ControlLoading
 {
     [ParseChildren(true)]
