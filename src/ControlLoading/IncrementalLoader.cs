@@ -77,7 +77,7 @@ namespace ControlLoading
 
             LoadTemplate(FaultTemplate, _faultContainerControl, _faultPanel);
 
-            RetisterClientScript();
+            if (!DesignMode) RetisterClientScript();
         }
 
         private void LoadTemplate(ITemplate template, Control containerControl, Control contingencyControl)
