@@ -1,0 +1,2 @@
+<%@ Control Language="C#" %>
+<p class="server-time">Server time: <%= DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") %></p>
