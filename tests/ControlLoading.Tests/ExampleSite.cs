@@ -13,6 +13,7 @@ namespace ControlLoading.Tests
         public static readonly string Root = FindRoot();
 
         private readonly Process _server;
+        private readonly int _port;
 
         public ExampleSite()
             : this(Path.Combine(Root, "example"))
@@ -23,10 +24,10 @@ namespace ControlLoading.Tests
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            _port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
-            _server = Process.Start(new ProcessStartInfo("bash", "example/start.sh " + Port + " \"" + siteFolder + "\"")
+            _server = Process.Start(new ProcessStartInfo("bash", "example/start.sh " + _port + " \"" + siteFolder + "\"")
             {
                 UseShellExecute = false,
                 WorkingDirectory = Root
@@ -52,11 +53,9 @@ namespace ControlLoading.Tests
             }
         }
 
-        public int Port { get; private set; }
-
         public string Url(string path)
         {
-            return "http://127.0.0.1:" + Port + path;
+            return "http://127.0.0.1:" + _port + path;
         }
 
         // The body of the answer, an error page's too.
