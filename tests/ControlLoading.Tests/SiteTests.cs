@@ -62,18 +62,20 @@ namespace ControlLoading.Tests
 
     public class MisconfiguredSiteTests
     {
-        private static string CopyOfExample()
+        // A copy of the example site in which the text that the pattern matches is cut out of one file.
+        private static string CopyOfExampleWithout(string file, string pattern)
         {
             string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             ExampleSite.Run("cp", "-r \"" + Path.Combine(ExampleSite.Root, "example") + "\" \"" + folder + "\"");
+            string path = Path.Combine(folder, file);
+            File.WriteAllText(path, Regex.Replace(File.ReadAllText(path), pattern, "", RegexOptions.Singleline));
             return folder;
         }
 
         [Fact]
         public void PageWithoutScriptManagerIsRefused()
         {
-            string folder = CopyOfExample();
-            File.WriteAllText(Path.Combine(folder, "Default.aspx"), Regex.Replace(File.ReadAllText(Path.Combine(folder, "Default.aspx")), "<asp:ScriptManager[^>]*>", ""));
+            string folder = CopyOfExampleWithout("Default.aspx", "<asp:ScriptManager[^>]*>");
 
             using (ExampleSite site = new ExampleSite(folder))
                 Assert.Contains("The incremental loader control requires a ScriptManager on the current page.", site.Get("/Default.aspx"));
@@ -83,9 +85,7 @@ namespace ControlLoading.Tests
         [Fact]
         public void SiteWithoutSettingsIsRefused()
         {
-            string folder = CopyOfExample();
-            string config = Path.Combine(folder, "web.config");
-            File.WriteAllText(config, Regex.Replace(File.ReadAllText(config), "<configSections>.*</IncrementalLoaderSettings>", "", RegexOptions.Singleline));
+            string folder = CopyOfExampleWithout("web.config", "<configSections>.*</IncrementalLoaderSettings>");
 
             using (ExampleSite site = new ExampleSite(folder))
                 Assert.Contains("IncrementalHandlerConfig settings are not configured", site.Get("/Default.aspx"));
