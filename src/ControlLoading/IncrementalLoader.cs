@@ -128,7 +128,7 @@ namespace ControlLoading
         #region methods
         public string RenderLoadScript()
         {
-            return "LoadContent('" + GetCallbackPath() + "', '" + _contentPanel.ClientID + "', '" + _loadingPanel.ClientID + "', '" + _faultPanel.ClientID + "');";
+            return "LoadContent('" + HttpUtility.JavaScriptStringEncode(GetCallbackPath()) + "', '" + _contentPanel.ClientID + "', '" + _loadingPanel.ClientID + "', '" + _faultPanel.ClientID + "');";
         }
 
         public string GetCallbackPath()

@@ -30,6 +30,7 @@ namespace ControlLoading.Tests
             Assert.Matches("<div id=\"TimeLoader_contentPanel\">\\s*</div>", page);
             Assert.Contains("<div id=\"TimeLoader_faultPanel\" style=\"display: none; \">", page);
             Assert.Matches("^/Default\\.load\\?c=[^&]+$", CallbackUrl(page, "TimeLoader"));
+            Assert.StartsWith("/Default.load/a\\u0027b?c=", CallbackUrl(_site.Get("/Default.aspx/a'b"), "TimeLoader"));
             Assert.Contains(Regex.Matches(page, "<script src=\"(/WebResource\\.axd[^\"]*)\"").Cast<Match>(),
                 m => _site.Get(m.Groups[1].Value.Replace("&amp;", "&")).Contains("function LoadContent(url, contentId, loadingId, faultId)"));
         }
