@@ -77,7 +77,7 @@ namespace ControlLoading
 
             LoadTemplate(FaultTemplate, _faultContainerControl, _faultPanel);
 
-            if (!DesignMode) RetisterClientScript();
+            if (!DesignMode) RegisterClientScript();
         }
 
         private void LoadTemplate(ITemplate template, Control containerControl, Control contingencyControl)
@@ -93,7 +93,7 @@ namespace ControlLoading
             contingencyControl.Controls.Add(containerControl);
         }
 
-        private void RetisterClientScript()
+        private void RegisterClientScript()
         {           
             StringBuilder sb = new StringBuilder("<script type=\"text/javascript\">\r\n");
             sb.Append(RenderLoadScript() + "\r\n");
