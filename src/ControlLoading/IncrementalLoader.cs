@@ -25,9 +25,9 @@ namespace ControlLoading
     {
         internal const string ControlQuery = "c";
 
-        private ITemplate _containerTemplate;
+        private ITemplate _loadingTemplate;
         private ITemplate _faultTemplate;
-        private Control _contentContainerControl;
+        private Control _loadingContainerControl;
         private Control _faultContainerControl;
         private string _resourceToLoad;
 
@@ -43,8 +43,8 @@ namespace ControlLoading
 
             if (!Page.ClientScript.IsClientScriptIncludeRegistered("__IncrementalLoaderScript"))
             {
-                string urlResult2 = Page.ClientScript.GetWebResourceUrl(this.GetType(), "ControlLoading.IncrementalLoader.js");
-                Page.ClientScript.RegisterClientScriptInclude(this.GetType(), "__IncrementalLoaderScript", urlResult2);
+                string scriptUrl = Page.ClientScript.GetWebResourceUrl(this.GetType(), "ControlLoading.IncrementalLoader.js");
+                Page.ClientScript.RegisterClientScriptInclude(this.GetType(), "__IncrementalLoaderScript", scriptUrl);
             }
         }
 
@@ -70,17 +70,17 @@ namespace ControlLoading
             _hostPanel.Controls.Add(_contentPanel);
             _hostPanel.Controls.Add(_faultPanel);
 
-            _contentContainerControl = new Control();
+            _loadingContainerControl = new Control();
             _faultContainerControl = new Control();
 
-            LoadTemplate(LoadingTemplate, _contentContainerControl, _loadingPanel);
+            LoadTemplate(LoadingTemplate, _loadingContainerControl, _loadingPanel);
 
             LoadTemplate(FaultTemplate, _faultContainerControl, _faultPanel);
 
             if (!DesignMode) RegisterClientScript();
         }
 
-        private void LoadTemplate(ITemplate template, Control containerControl, Control contingencyControl)
+        private void LoadTemplate(ITemplate template, Control containerControl, Control parentControl)
         {
             if (template != null)
             {
@@ -88,9 +88,9 @@ namespace ControlLoading
             }
             else
             {
-                contingencyControl.Controls.Add(new LiteralControl());
+                parentControl.Controls.Add(new LiteralControl());
             }
-            contingencyControl.Controls.Add(containerControl);
+            parentControl.Controls.Add(containerControl);
         }
 
         private void RegisterClientScript()
@@ -139,8 +139,8 @@ namespace ControlLoading
             {
                 path = path.Replace(".aspx", HandlerExtension);
             }
-            string pUrl = Page.ResolveUrl(ResourceToLoad);
-            string encryptedUrl = Utility.EncryptString(pUrl);
+            string resourceUrl = Page.ResolveUrl(ResourceToLoad);
+            string encryptedUrl = Utility.EncryptString(resourceUrl);
             path = path + "?" + ControlQuery + "=" + HttpUtility.UrlEncode(encryptedUrl);
 
             return path;
@@ -187,8 +187,8 @@ namespace ControlLoading
         [PersistenceMode(PersistenceMode.InnerProperty)]
         public virtual ITemplate LoadingTemplate
         {
-            get { return _containerTemplate; }
-            set { _containerTemplate = value; }
+            get { return _loadingTemplate; }
+            set { _loadingTemplate = value; }
         }
 
         [Browsable(false)]
