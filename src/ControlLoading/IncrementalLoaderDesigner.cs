@@ -21,8 +21,8 @@ namespace ControlLoading
 
         public override string GetDesignTimeHtml()
         {
-            IncrementalLoader defaultControl = (IncrementalLoader)this.Component;
-            defaultControl.GetDesignTimeHtml();
+            IncrementalLoader incrementalLoader = (IncrementalLoader)this.Component;
+            incrementalLoader.GetDesignTimeHtml();
             return "<div style='border: solid black 1px; padding: 15px;'>" + base.GetDesignTimeHtml() + "</div>";
         }
 
@@ -38,10 +38,10 @@ namespace ControlLoading
                     TemplateGroup templateGroup;
                     TemplateDefinition templateDef;
 
-                    IncrementalLoader panelMessager = (IncrementalLoader)this.Component;
+                    IncrementalLoader incrementalLoader = (IncrementalLoader)this.Component;
 
                     templateGroup = new TemplateGroup("LoadingTemplate");
-                    templateDef = new TemplateDefinition(this, "LoadingTemplate", panelMessager, "LoadingTemplate", true);
+                    templateDef = new TemplateDefinition(this, "LoadingTemplate", incrementalLoader, "LoadingTemplate", true);
                     templateGroup.AddTemplateDefinition(templateDef);
 
                     _templateCollection.Add(templateGroup);
