@@ -22,9 +22,7 @@ namespace ControlLoading
 
         internal static string DecryptString(string value)
         {
-            byte[] b = new byte[value.Length + 1];
-
-            b = Convert.FromBase64String(value);
+            byte[] b = Convert.FromBase64String(value);
             if (b.Length < IVLength + MacLength)
                 throw new CryptographicException("Invalid data.");
 
@@ -46,11 +44,10 @@ namespace ControlLoading
             using (RijndaelManaged r = new RijndaelManaged())
             {
                 MemoryStream ms = new MemoryStream();
-                CryptoStream CryptStream = new CryptoStream(ms, r.CreateDecryptor(Key, iv), CryptoStreamMode.Write);
-                CryptStream.Write(b, IVLength, dataLength - IVLength);
-                CryptStream.FlushFinalBlock();
-                Encoding encoding = Encoding.UTF8;
-                return encoding.GetString(ms.ToArray());
+                CryptoStream cryptStream = new CryptoStream(ms, r.CreateDecryptor(Key, iv), CryptoStreamMode.Write);
+                cryptStream.Write(b, IVLength, dataLength - IVLength);
+                cryptStream.FlushFinalBlock();
+                return Encoding.UTF8.GetString(ms.ToArray());
             }
         }
 
